@@ -18,7 +18,7 @@ namespace PeakSafeOptimizer.Patches.Scale
                     IsLookedAtScanPatch.Initialize,
                     IsLookedAtScanPatch.ResolveAndValidateTarget,
                     () => new HarmonyMethod(typeof(IsLookedAtScanPatch), nameof(IsLookedAtScanPatch.Prefix)),
-                    resetState: IsLookedAtScanPatch.Reset));
+                    reset: IsLookedAtScanPatch.Reset));
         }
     }
 
@@ -124,8 +124,8 @@ namespace PeakSafeOptimizer.Patches.Scale
                 playerNames.UpdateName(
                     indexAccessor(__instance),
                     namePos.position,
-                    loss: false,
-                    amplitudeIndex: mouth.amplitudeIndex);
+                    visible: false,
+                    speakingAmplitude: mouth.amplitudeIndex);
                 return false;
             }
 
@@ -151,8 +151,8 @@ namespace PeakSafeOptimizer.Patches.Scale
             playerNames.UpdateName(
                 indexAccessor(__instance),
                 namePos.position,
-                loss: isLooking,
-                amplitudeIndex: mouth.amplitudeIndex);
+                visible: isLooking,
+                speakingAmplitude: mouth.amplitudeIndex);
             return false;
         }
     }

@@ -21,7 +21,7 @@ namespace PeakSafeOptimizer.Patches.Scale
                     ItemAudioManagerHashPatch.Initialize,
                     ItemAudioManagerHashPatch.ResolveAndValidateTarget,
                     () => new HarmonyMethod(typeof(ItemAudioManagerHashPatch), nameof(ItemAudioManagerHashPatch.Prefix)),
-                    resetState: ItemAudioManagerHashPatch.Reset));
+                    reset: ItemAudioManagerHashPatch.Reset));
         }
     }
 

@@ -15,7 +15,7 @@ namespace PeakSafeOptimizer.Patches.Scale
                     ItemCollisionModePatch.Initialize,
                     ItemCollisionModePatch.ResolveAndValidateTarget,
                     () => new HarmonyMethod(typeof(ItemCollisionModePatch), nameof(ItemCollisionModePatch.Prefix)),
-                    resetState: ItemCollisionModePatch.Reset));
+                    reset: ItemCollisionModePatch.Reset));
         }
     }
 }

@@ -151,7 +151,7 @@ public sealed class Plugin : BaseUnityPlugin
         PatchStatusEntry? entry = status.Entries.Count > 0 ? status.Entries[0] : null;
         if (entry is null) return;
 
-        switch (entry.Outcome)
+        switch (entry.Result == PatchResult.Uninstalled ? PatchOutcome.Applied : entry.Outcome)
         {
             case PatchOutcome.Applied:
                 Logger.LogInfo(enabled
@@ -219,6 +219,7 @@ public sealed class Plugin : BaseUnityPlugin
                 if (entry.Outcome == PatchOutcome.Failed)
                     Logger.LogError($"{phase}: {entry.Name} {entry.Result}: {entry.Reason}");
             }
+            foreach (string line in result.FormatReport()) Logger.LogInfo(line);
 
             return !_installer.HasInstalledPatches;
         }

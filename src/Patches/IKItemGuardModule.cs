@@ -14,13 +14,12 @@ internal sealed class IKItemGuardModule : IPatchModule
                 PatchId.IKItemGuard,
                 initialize: IKItemGuardPatch.Initialize,
                 resolveTarget: IKItemGuardPatch.ResolveAndValidateTarget,
-                createPrefix: () => new HarmonyMethod(
+                prefix: () => new HarmonyMethod(
                     typeof(IKItemGuardPatch),
                     nameof(IKItemGuardPatch.Prefix)),
-                createPostfix: null,
-                createTranspiler: null,
-                createFinalizer: null,
-                optional: true,
+                postfix: null,
+                transpiler: null,
+                finalizer: null,
                 reset: IKItemGuardPatch.Reset));
     }
 }

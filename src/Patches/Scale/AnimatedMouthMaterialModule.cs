@@ -19,8 +19,7 @@ namespace PeakSafeOptimizer.Patches.Scale
                 AnimatedMouthMaterialPatch.Initialize,
                 AnimatedMouthMaterialPatch.ResolveAndValidateTarget,
                 () => new HarmonyMethod(typeof(AnimatedMouthMaterialPatch), "Prefix"),
-                allowContinuationFailure: true,
-                afterInitialize: AnimatedMouthMaterialPatch.Reset));
+                reset: AnimatedMouthMaterialPatch.Reset));
         }
     }
 

@@ -16,8 +16,7 @@ namespace PeakSafeOptimizer.Patches.Scale
                 BarAfflictionLayoutPatch.Initialize,
                 BarAfflictionLayoutPatch.ResolveAndValidateTarget,
                 () => new HarmonyLib.HarmonyMethod(typeof(BarAfflictionLayoutPatch), "Prefix"),
-                allowContinuationFailure: true,
-                afterInitialize: BarAfflictionLayoutPatch.Reset));
+                reset: BarAfflictionLayoutPatch.Reset));
         }
     }
 

@@ -14,8 +14,7 @@ namespace PeakSafeOptimizer.Patches.Scale
                 BodypartDragIdentityPatch.Initialize,
                 BodypartDragIdentityPatch.ResolveAndValidateTarget,
                 () => new HarmonyMethod(typeof(BodypartDragIdentityPatch), "Prefix"),
-                allowContinuationFailure: true,
-                afterInitialize: BodypartDragIdentityPatch.Reset));
+                reset: BodypartDragIdentityPatch.Reset));
         }
     }
 }

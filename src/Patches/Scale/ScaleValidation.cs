@@ -32,7 +32,7 @@ namespace PeakSafeOptimizer.Patches.Scale
         }
 
         internal static PropertyInfo RequireInstancePropertyByTypeName(
-            Type owner, string name, string propertyTypeFullName, bool requireSetter)
+            Type owner, string name, string propertyTypeFullName, bool requireSetter = false)
         {
             PropertyInfo property = owner.GetProperty(name,
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
@@ -46,7 +46,7 @@ namespace PeakSafeOptimizer.Patches.Scale
         }
 
         internal static MethodInfo RequireInstanceMethodByTypeNames(
-            Type owner, string name, string returnTypeFullName, string[] parameterTypeFullNames)
+            Type owner, string name, string returnTypeFullName, params string[] parameterTypeFullNames)
         {
             MethodInfo[] candidates = owner.GetMethods(DeclaredInstance);
             MethodInfo result = null;
@@ -122,7 +122,7 @@ namespace PeakSafeOptimizer.Patches.Scale
         }
 
         internal static MethodInfo RequireInstanceMethod(
-            Type owner, string name, Type returnType, Type[] parameterTypes, bool requirePublic)
+            Type owner, string name, Type returnType, Type[] parameterTypes, bool requirePublic = false)
         {
             MethodInfo method = owner.GetMethod(name, DeclaredInstance, null, parameterTypes, null);
             Validate(method, owner, name, returnType, parameterTypes, false, requirePublic);
@@ -130,7 +130,7 @@ namespace PeakSafeOptimizer.Patches.Scale
         }
 
         internal static MethodInfo RequireStaticMethod(
-            Type owner, string name, Type returnType, Type[] parameterTypes, bool requirePublic)
+            Type owner, string name, Type returnType, Type[] parameterTypes, bool requirePublic = false)
         {
             MethodInfo method = owner.GetMethod(name, DeclaredStatic, null, parameterTypes, null);
             Validate(method, owner, name, returnType, parameterTypes, true, requirePublic);

@@ -15,7 +15,6 @@ internal sealed class RemoteRagdollLodAnimateModule : IPatchModule
             RemoteRagdollLodAnimatePatch.Initialize,
             RemoteRagdollLodAnimatePatch.ResolveAndValidateTarget,
             () => new HarmonyMethod(typeof(RemoteRagdollLodAnimatePatch), nameof(RemoteRagdollLodAnimatePatch.Prefix)),
-            requiredByDefault: true,
             reset: RemoteRagdollLodAnimatePatch.Reset));
     }
 }

@@ -14,7 +14,6 @@ internal sealed class RemoteRagdollLodAnimatorModule : IPatchModule
             RemoteRagdollLodAnimatorPatch.Initialize,
             RemoteRagdollLodAnimatorPatch.ResolveAndValidateTarget,
             () => new HarmonyMethod(typeof(RemoteRagdollLodAnimatorPatch), nameof(RemoteRagdollLodAnimatorPatch.Prefix)),
-            requiredByDefault: true,
             reset: RemoteRagdollLodAnimatorPatch.Reset));
     }
 }

@@ -29,7 +29,7 @@ internal static class BinocularSunGuardPatch
             "GetCurrentBiome",
             typeof(Biome.BiomeType),
             Type.EmptyTypes,
-            instanceRequired: true);
+            requirePublic: true);
         if (!Enum.IsDefined(typeof(Biome.BiomeType), Biome.BiomeType.Mesa))
         {
             throw new InvalidOperationException(
@@ -70,7 +70,7 @@ internal static class BinocularSunGuardPatch
             "ThrowAchievement",
             typeof(void),
             new[] { typeof(ACHIEVEMENTTYPE) },
-            instanceRequired: false);
+            requirePublic: false);
 
         FieldInfo? localCharacter = typeof(Character).GetField(
             "localCharacter",
@@ -88,7 +88,7 @@ internal static class BinocularSunGuardPatch
             typeof(Character),
             "Center",
             typeof(UnityEngine.Vector3),
-            getterRequired: true);
+            requirePublicGetter: true);
         StabilityPatchValidation.RequireInstanceField(
             typeof(Character),
             "refs",
@@ -129,7 +129,7 @@ internal static class BinocularSunGuardPatch
             "TestLookAtSun",
             typeof(void),
             Type.EmptyTypes,
-            instanceRequired: false);
+            requirePublic: false);
 
     internal static void Reset()
     {

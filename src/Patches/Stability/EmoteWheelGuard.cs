@@ -17,13 +17,12 @@ internal sealed class EmoteWheelGuardModule : IPatchModule
                 PatchId.EmoteWheelGuard,
                 initialize: EmoteWheelGuardPatch.Initialize,
                 resolveTarget: EmoteWheelGuardPatch.ResolveAndValidateTarget,
-                createPrefix: () => new HarmonyMethod(
+                prefix: () => new HarmonyMethod(
                     typeof(EmoteWheelGuardPatch),
                     nameof(EmoteWheelGuardPatch.Prefix)),
-                createPostfix: null,
-                createTranspiler: null,
-                createFinalizer: null,
-                optional: true,
+                postfix: null,
+                transpiler: null,
+                finalizer: null,
                 reset: EmoteWheelGuardPatch.Reset));
     }
 }
@@ -74,7 +73,7 @@ internal static class EmoteWheelGuardPatch
             typeof(CharacterData),
             "dead",
             typeof(bool),
-            getterRequired: true);
+            requirePublicGetter: true);
         StabilityPatchValidation.RequireInstanceField(
             typeof(CharacterStats),
             "won",
@@ -83,7 +82,7 @@ internal static class EmoteWheelGuardPatch
             typeof(GUIManager),
             "canEmote",
             typeof(bool),
-            getterRequired: false);
+            requirePublicGetter: false);
         StabilityPatchValidation.RequireInstanceField(
             typeof(CharacterInput),
             "emoteIsPressed",
@@ -100,7 +99,7 @@ internal static class EmoteWheelGuardPatch
             "UpdateEmoteWheel",
             typeof(void),
             Type.EmptyTypes,
-            instanceRequired: false);
+            requirePublic: false);
 
     internal static void Reset()
     {

@@ -15,28 +15,25 @@ namespace PeakSafeOptimizer.Patches.Stability
                 RunBasedValuesPatch.Initialize,
                 RunBasedValuesPatch.ResolveAndValidateTarget,
                 () => new HarmonyLib.HarmonyMethod(typeof(RunBasedValuesPatch), "Prefix"),
-                afterInitialize: RunBasedValuesPatch.Reset));
+                reset: RunBasedValuesPatch.Reset));
             context.Register(PatchId.Parachute, () => new PatchDefinition(
                 PatchId.Parachute,
                 ParachutePatch.Initialize,
                 ParachutePatch.ResolveAndValidateTarget,
                 () => new HarmonyLib.HarmonyMethod(typeof(ParachutePatch), "Prefix"),
-                allowContinuationFailure: true,
-                afterInitialize: ParachutePatch.Reset));
+                reset: ParachutePatch.Reset));
             context.Register(PatchId.BinocularSunGuard, () => new PatchDefinition(
                 PatchId.BinocularSunGuard,
                 BinocularSunGuardPatch.Initialize,
                 BinocularSunGuardPatch.ResolveAndValidateTarget,
                 () => new HarmonyLib.HarmonyMethod(typeof(BinocularSunGuardPatch), "Prefix"),
-                allowContinuationFailure: true,
-                afterInitialize: BinocularSunGuardPatch.Reset));
+                reset: BinocularSunGuardPatch.Reset));
             context.Register(PatchId.ItemOptimizerDeregisterGuard, () => new PatchDefinition(
                 PatchId.ItemOptimizerDeregisterGuard,
                 ItemOptimizerDeregisterGuardPatch.Initialize,
                 ItemOptimizerDeregisterGuardPatch.ResolveAndValidateTarget,
                 () => new HarmonyLib.HarmonyMethod(typeof(ItemOptimizerDeregisterGuardPatch), "Prefix"),
-                allowContinuationFailure: true,
-                afterInitialize: ItemOptimizerDeregisterGuardPatch.Reset));
+                reset: ItemOptimizerDeregisterGuardPatch.Reset));
         }
     }
 

@@ -104,7 +104,7 @@ namespace PeakSafeOptimizer.Patches.ScaleExperimental
         internal static MethodInfo ResolveAndValidateTarget()
         {
             return ScaleValidation.RequireInstanceMethod(
-                typeof(CharacterRagdoll), "FixedUpdate", typeof(void), Type.EmptyTypes, allowInherited: true);
+                typeof(CharacterRagdoll), "FixedUpdate", typeof(void), Type.EmptyTypes);
         }
 
         internal static void Reset()
@@ -342,25 +342,22 @@ namespace PeakSafeOptimizer.Patches.ScaleExperimental
             ScaleValidation.RequireInstanceField(
                 typeof(Character.CharacterRefs), "rigCreator", typeof(RigCreator));
             ScaleValidation.RequireInstanceMethod(
-                typeof(CharacterAnimations), "ConfigureIK", typeof(void), Type.EmptyTypes, allowInherited: true);
+                typeof(CharacterAnimations), "ConfigureIK", typeof(void), Type.EmptyTypes);
             ScaleValidation.RequireInstanceMethod(
-                typeof(Bodypart), "SaveAnimationData", typeof(void), Type.EmptyTypes, allowInherited: true);
+                typeof(Bodypart), "SaveAnimationData", typeof(void), Type.EmptyTypes);
             ScaleValidation.RequireInstanceMethod(
-                typeof(Bodypart), "ResetTransform", typeof(void), Type.EmptyTypes, allowInherited: true);
+                typeof(Bodypart), "ResetTransform", typeof(void), Type.EmptyTypes);
             ScaleValidation.RequireInstanceMethod(
-                typeof(UnityEngine.Animations.Rigging.RigBuilder), "SyncLayers", typeof(void), Type.EmptyTypes,
-                allowInherited: true);
+                typeof(UnityEngine.Animations.Rigging.RigBuilder), "SyncLayers", typeof(void), Type.EmptyTypes);
             ScaleValidation.RequireInstanceMethod(
-                typeof(UnityEngine.Animations.Rigging.RigBuilder), "Evaluate", typeof(void), new[] { typeof(float) },
-                allowInherited: true);
+                typeof(UnityEngine.Animations.Rigging.RigBuilder), "Evaluate", typeof(void), new[] { typeof(float) });
             ScaleValidation.RequireInstanceProperty(
                 typeof(Animator), "playableGraph", typeof(UnityEngine.Playables.PlayableGraph));
             ScaleValidation.RequireInstanceMethod(
                 typeof(UnityEngine.Playables.PlayableGraph), "SetTimeUpdateMode",
-                typeof(void), new[] { typeof(UnityEngine.Playables.DirectorUpdateMode) }, allowInherited: true);
+                typeof(void), new[] { typeof(UnityEngine.Playables.DirectorUpdateMode) });
             ScaleValidation.RequireInstanceMethod(
-                typeof(UnityEngine.Playables.PlayableGraph), "Evaluate", typeof(void), new[] { typeof(float) },
-                allowInherited: true);
+                typeof(UnityEngine.Playables.PlayableGraph), "Evaluate", typeof(void), new[] { typeof(float) });
             if (!Enum.IsDefined(typeof(UnityEngine.Playables.DirectorUpdateMode),
                 UnityEngine.Playables.DirectorUpdateMode.Manual))
             {

@@ -38,7 +38,7 @@ internal static class IKItemGuardPatch
         StabilityPatchValidation.RequireInstanceField(typeof(Character), "refs", typeof(Character.CharacterRefs));
         StabilityPatchValidation.RequireInstanceField(typeof(Character.CharacterRefs), "IKHandTargetLeft", typeof(Transform));
         StabilityPatchValidation.RequireInstanceField(typeof(Character), "data", typeof(CharacterData));
-        StabilityPatchValidation.RequireInstanceProperty(typeof(CharacterData), "currentItem", typeof(Item), canRead: true);
+        StabilityPatchValidation.RequireInstanceProperty(typeof(CharacterData), "currentItem", typeof(Item), requirePublicGetter: true);
         StabilityPatchValidation.RequireInstanceField(typeof(Character.CharacterRefs), "IKHandTargetRight", typeof(Transform));
         var getItemPosLeft = StabilityPatchValidation.RequireInstanceMethod(typeof(CharacterItems), "GetItemPosLeft",
             typeof(Vector3), new[] { typeof(Item) }, false);
@@ -79,7 +79,7 @@ internal static class IKItemGuardPatch
     internal new static MethodInfo ResolveAndValidateTarget()
     {
         return StabilityPatchValidation.RequireInstanceMethod(
-            typeof(CharacterAnimations), "ConfigureIK", typeof(void), Type.EmptyTypes, canPatch: true);
+            typeof(CharacterAnimations), "ConfigureIK", typeof(void), Type.EmptyTypes, requirePublic: true);
     }
 
     internal static void Reset()

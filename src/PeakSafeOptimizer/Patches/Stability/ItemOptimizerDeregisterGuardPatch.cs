@@ -32,7 +32,7 @@ internal static class ItemOptimizerDeregisterGuardPatch
             "DeregisterItem",
             typeof(void),
             new[] { typeof(Item) },
-            canPatch: true);
+            requirePublic: true);
     }
 
     internal static void Reset()

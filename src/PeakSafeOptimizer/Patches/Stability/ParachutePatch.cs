@@ -43,7 +43,7 @@ internal static class ParachutePatch
     {
         return StabilityPatchValidation.RequireInstanceMethod(
             typeof(CharacterData), nameof(CharacterData.UpdateHasParachute), typeof(void),
-            Type.EmptyTypes, canPatch: true);
+            Type.EmptyTypes, requirePublic: true);
     }
 
     internal static void Reset()
@@ -200,7 +200,7 @@ internal static class ParachutePatch
         StabilityPatchValidation.RequireInstanceField(typeof(Character), nameof(Character.isScoutmaster), typeof(bool));
         StabilityPatchValidation.RequireInstanceField(typeof(Character), nameof(Character.isBot), typeof(bool));
         StabilityPatchValidation.RequireInstanceField(typeof(Character), nameof(Character.data), typeof(CharacterData));
-        StabilityPatchValidation.RequireInstanceProperty(typeof(Character), nameof(Character.player), typeof(Player), canRead: true);
+        StabilityPatchValidation.RequireInstanceProperty(typeof(Character), nameof(Character.player), typeof(Player), requirePublicGetter: true);
         StabilityPatchValidation.RequireInstanceField(typeof(Character), nameof(Character.refs), typeof(Character.CharacterRefs));
     }
 
@@ -209,7 +209,7 @@ internal static class ParachutePatch
         StabilityPatchValidation.RequireInstanceField(typeof(CharacterData), nameof(CharacterData.hasParachute), typeof(bool));
         StabilityPatchValidation.RequireInstanceField(typeof(CharacterData), nameof(CharacterData.currentParachuteSlot), typeof(ItemSlot));
         StabilityPatchValidation.RequireInstanceField(typeof(CharacterData), nameof(CharacterData.currentParachuteItem), typeof(Item));
-        StabilityPatchValidation.RequireInstanceProperty(typeof(CharacterData), nameof(CharacterData.currentItem), typeof(Item), canRead: true);
+        StabilityPatchValidation.RequireInstanceProperty(typeof(CharacterData), nameof(CharacterData.currentItem), typeof(Item), requirePublicGetter: true);
     }
 
     private static void ValidateInventoryStructure()
@@ -218,7 +218,7 @@ internal static class ParachutePatch
         StabilityPatchValidation.RequireInstanceField(typeof(Player), nameof(Player.backpackSlot), typeof(BackpackSlot));
         StabilityPatchValidation.RequireInstanceMethod(typeof(ItemSlot), nameof(ItemSlot.IsEmpty), typeof(bool),
             Type.EmptyTypes, true);
-        StabilityPatchValidation.RequireInstanceProperty(typeof(ItemSlot), nameof(ItemSlot.prefab), typeof(Item), canRead: true);
+        StabilityPatchValidation.RequireInstanceProperty(typeof(ItemSlot), nameof(ItemSlot.prefab), typeof(Item), requirePublicGetter: true);
     }
 
     private static void ValidateBackpackStructure()
@@ -226,7 +226,7 @@ internal static class ParachutePatch
         StabilityPatchValidation.RequireInstanceField(typeof(Character.CharacterRefs),
             nameof(Character.CharacterRefs.backpackHandler), typeof(CharacterBackpackHandler));
         StabilityPatchValidation.RequireInstanceProperty(typeof(CharacterBackpackHandler),
-            nameof(CharacterBackpackHandler.activeBackpackVisuals), typeof(BackpackOnBackVisuals), canRead: true);
+            nameof(CharacterBackpackHandler.activeBackpackVisuals), typeof(BackpackOnBackVisuals), requirePublicGetter: true);
         StabilityPatchValidation.RequireInstanceField(typeof(BackpackSlot),
             nameof(BackpackSlot.backpackType), typeof(BackpackSlot.BackpackType));
         var visualsMethod = StabilityPatchValidation.RequireInstanceMethod(typeof(BackpackVisuals),

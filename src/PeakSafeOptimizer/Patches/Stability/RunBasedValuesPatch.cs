@@ -21,7 +21,7 @@ internal static class RunBasedValuesPatch
         {
             throw new InvalidOperationException("SerializableRunBasedValues is no longer a non-enum value type");
         }
-        StabilityPatchValidation.RequireInstanceProperty(typeof(AchievementManager), "runBasedValueData", structType, canRead: true);
+        StabilityPatchValidation.RequireInstanceProperty(typeof(AchievementManager), "runBasedValueData", structType, requirePublicGetter: true);
         var intsField = StabilityPatchValidation.RequireInstanceField(
             structType, "runBasedInts", typeof(Dictionary<RUNBASEDVALUETYPE, int>));
         var floatsField = StabilityPatchValidation.RequireInstanceField(
@@ -49,7 +49,7 @@ internal static class RunBasedValuesPatch
             nameof(SerializableRunBasedValues.SerializeRunBasedValues),
             typeof(void),
             new[] { typeof(BinarySerializer) },
-            canPatch: true);
+            requirePublic: true);
     }
 
     internal static void Reset()

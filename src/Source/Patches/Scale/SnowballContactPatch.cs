@@ -71,7 +71,7 @@ namespace PeakSafeOptimizer.Patches.Scale
                 typeof(Snowball), "scaleSyncer", typeof(ItemScaleSyncer));
             MethodInfo updateMass = ScaleValidation.RequireInstanceMethod(
                 typeof(Snowball), "UpdateMass", typeof(void),
-                Array.Empty<Type>(), requireVirtual: false);
+                Array.Empty<Type>(), requirePublic: false);
             ScaleValidation.RequireInstanceProperty(
                 typeof(Snowball), "CanGrow", typeof(bool));
             ScaleValidation.RequireInstanceField(
@@ -80,13 +80,13 @@ namespace PeakSafeOptimizer.Patches.Scale
             ScaleValidation.RequireInstanceField(
                 typeof(ItemComponent), "item", typeof(Item));
             ScaleValidation.RequireInstanceMethod(typeof(Snowball), "Scale",
-                typeof(void), new[] { typeof(float) }, requireVirtual: false);
+                typeof(void), new[] { typeof(float) }, requirePublic: false);
             ScaleValidation.RequireInstanceMethod(
                 typeof(Snowball), "ClassifyCurrentContact",
                 RequireContactTypeField().FieldType,
-                Array.Empty<Type>(), requireVirtual: false);
+                Array.Empty<Type>(), requirePublic: false);
             ScaleValidation.RequireInstanceMethod(typeof(Item), "SetKinematic",
-                typeof(void), new[] { typeof(bool) }, requireVirtual: true);
+                typeof(void), new[] { typeof(bool) }, requirePublic: true);
 
             AccessTools.FieldRef<Snowball, Collision> unprocessedRef =
                 AccessTools.FieldRefAccess<Snowball, Collision>(unprocessed);
@@ -137,14 +137,14 @@ namespace PeakSafeOptimizer.Patches.Scale
         {
             return ScaleValidation.RequireInstanceMethod(
                 typeof(Snowball), "OnCollisionStay", typeof(void),
-                new[] { typeof(Collision) }, requireVirtual: false);
+                new[] { typeof(Collision) }, requirePublic: false);
         }
 
         internal static MethodInfo ResolveProcessTarget()
         {
             return ScaleValidation.RequireInstanceMethod(
                 typeof(Snowball), "ProcessLastCollision", typeof(void),
-                Array.Empty<Type>(), requireVirtual: false);
+                Array.Empty<Type>(), requirePublic: false);
         }
 
         internal static void Reset()

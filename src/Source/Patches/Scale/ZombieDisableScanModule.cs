@@ -18,7 +18,7 @@ namespace PeakSafeOptimizer.Patches.Scale
                 ZombieDisableScanPatch.Initialize,
                 ZombieDisableScanPatch.ResolveAndValidateTarget,
                 () => new HarmonyMethod(typeof(ZombieDisableScanPatch), "Prefix"),
-                cleanup: ZombieDisableScanPatch.Reset));
+                reset: ZombieDisableScanPatch.Reset));
         }
     }
 
@@ -48,7 +48,7 @@ namespace PeakSafeOptimizer.Patches.Scale
                 typeof(Character), "Center", typeof(Vector3));
             ScaleValidation.RequireStaticMethod(typeof(Vector3), "Distance",
                 typeof(float), new[] { typeof(Vector3), typeof(Vector3) },
-                requireVirtual: true);
+                requirePublic: true);
             if (!Enum.IsDefined(typeof(MushroomZombie.State),
                     MushroomZombie.State.Dead) ||
                 !Enum.IsDefined(typeof(MushroomZombie.State),
@@ -71,7 +71,7 @@ namespace PeakSafeOptimizer.Patches.Scale
         {
             return ScaleValidation.RequireInstanceMethod(
                 typeof(MushroomZombie), "ReadyToDisable", typeof(bool),
-                Array.Empty<Type>(), requireVirtual: true);
+                Array.Empty<Type>(), requirePublic: true);
         }
 
         internal static void Reset()
@@ -154,7 +154,7 @@ namespace PeakSafeOptimizer.Patches.Scale
                 ZombieSpawnScanPatch.Initialize,
                 ZombieSpawnScanPatch.ResolveAndValidateTarget,
                 () => new HarmonyMethod(typeof(ZombieSpawnScanPatch), "Prefix"),
-                cleanup: ZombieSpawnScanPatch.Reset));
+                reset: ZombieSpawnScanPatch.Reset));
         }
     }
 
@@ -185,7 +185,7 @@ namespace PeakSafeOptimizer.Patches.Scale
                 typeof(Character), "Center", typeof(Vector3));
             ScaleValidation.RequireStaticMethod(typeof(Vector3), "Distance",
                 typeof(float), new[] { typeof(Vector3), typeof(Vector3) },
-                requireVirtual: true);
+                requirePublic: true);
             AccessTools.FieldRef<MushroomZombieSpawner, bool> spawnedRef =
                 AccessTools.FieldRefAccess<MushroomZombieSpawner, bool>(
                     spawned);
@@ -199,7 +199,7 @@ namespace PeakSafeOptimizer.Patches.Scale
         {
             return ScaleValidation.RequireInstanceMethod(
                 typeof(MushroomZombieSpawner), "ReadyToSpawn", typeof(bool),
-                Array.Empty<Type>(), requireVirtual: true);
+                Array.Empty<Type>(), requirePublic: true);
         }
 
         internal static void Reset()

@@ -14,7 +14,7 @@ namespace PeakSafeOptimizer.Patches.ScaleExperimental
                 ExplosionScalePatch.ResolveAndValidateTarget,
                 () => new HarmonyMethod(
                     typeof(ExplosionScalePatch), "Prefix"),
-                cleanup: ExplosionScalePatch.Reset));
+                reset: ExplosionScalePatch.Reset));
         }
     }
 }

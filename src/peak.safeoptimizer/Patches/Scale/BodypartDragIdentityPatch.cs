@@ -19,9 +19,9 @@ internal static class BodypartDragIdentityPatch
         ScaleValidation.RequireInstanceField(typeof(Character), "data", typeof(CharacterData));
         ScaleValidation.RequireInstanceProperty(typeof(CharacterData), "currentRagdollControll", typeof(float));
         var rigField = ScaleValidation.RequireInstanceFieldByTypeName(typeof(Bodypart), "rig", RigidbodyTypeName);
-        ScaleValidation.RequireInstancePropertyByTypeName(rigField.FieldType, "isKinematic", typeof(bool).FullName!, canRead: true);
-        ScaleValidation.RequireInstancePropertyByTypeName(rigField.FieldType, "linearVelocity", "UnityEngine.Vector3", canRead: true);
-        ScaleValidation.RequireInstancePropertyByTypeName(rigField.FieldType, "angularVelocity", "UnityEngine.Vector3", canRead: true);
+        ScaleValidation.RequireInstancePropertyByTypeName(rigField.FieldType, "isKinematic", typeof(bool).FullName!);
+        ScaleValidation.RequireInstancePropertyByTypeName(rigField.FieldType, "linearVelocity", "UnityEngine.Vector3");
+        ScaleValidation.RequireInstancePropertyByTypeName(rigField.FieldType, "angularVelocity", "UnityEngine.Vector3");
 
         var accessor = AccessTools.FieldRefAccess<Bodypart, Character>(characterField);
         if (accessor is null)

@@ -10,9 +10,9 @@ internal sealed class BodypartMovementForceIdentityModule : IPatchModule
     {
         context.Register(PatchId.BodypartMovementForceIdentity, () => new PatchDefinition(
             PatchId.BodypartMovementForceIdentity,
-            localSelfCheck: BodypartMovementForceIdentityPatch.Initialize,
+            initialize: BodypartMovementForceIdentityPatch.Initialize,
             resolveTarget: BodypartMovementForceIdentityPatch.ResolveAndValidateTarget,
             prefix: () => new HarmonyMethod(typeof(BodypartMovementForceIdentityPatch), nameof(BodypartMovementForceIdentityPatch.Prefix)),
-            resetRuntimeState: BodypartMovementForceIdentityPatch.Reset));
+            reset: BodypartMovementForceIdentityPatch.Reset));
     }
 }

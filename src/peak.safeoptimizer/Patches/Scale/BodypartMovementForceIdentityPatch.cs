@@ -21,7 +21,7 @@ internal static class BodypartMovementForceIdentityPatch
             "AddForce",
             typeof(void),
             new[] { typeof(Vector3), typeof(ForceMode) },
-            nonPublicOnly: true);
+            requirePublic: false);
         ScaleValidation.RequireInstanceMethod(typeof(Bodypart), "ApplyForces", typeof(void), Type.EmptyTypes);
         ScaleValidation.RequireInstanceField(typeof(Bodypart), "forcesToAdd", typeof(Vector3));
         var rigField = ScaleValidation.RequireInstanceFieldByTypeName(typeof(Bodypart), "rig", "UnityEngine.Rigidbody");

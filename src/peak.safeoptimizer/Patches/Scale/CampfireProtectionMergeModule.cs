@@ -10,10 +10,10 @@ internal sealed class CampfireProtectionMergeModule : IPatchModule
     {
         context.Register(PatchId.CampfireProtectionMerge, () => new PatchDefinition(
             PatchId.CampfireProtectionMerge,
-            localSelfCheck: CampfireProtectionMergePatch.Initialize,
+            initialize: CampfireProtectionMergePatch.Initialize,
             resolveTarget: CampfireProtectionMergePatch.ResolveAndValidateTarget,
             prefix: () => new HarmonyMethod(
                 typeof(CampfireProtectionMergePatch), nameof(CampfireProtectionMergePatch.Prefix)),
-            resetRuntimeState: CampfireProtectionMergePatch.Reset));
+            reset: CampfireProtectionMergePatch.Reset));
     }
 }

@@ -45,7 +45,7 @@ internal static class CampfireProtectionMergePatch
             "GetAllPlayerCharacters",
             typeof(List<Character>),
             Type.EmptyTypes,
-            nonPublicOnly: true);
+            requirePublic: false);
         ScaleValidation.RequireInstanceField(typeof(Character), "data", typeof(CharacterData));
         ScaleValidation.RequireInstanceField(
             typeof(Character), "refs", typeof(Character.CharacterRefs));
@@ -60,7 +60,7 @@ internal static class CampfireProtectionMergePatch
             "AddAffliction",
             typeof(void),
             new[] { typeof(Affliction), typeof(bool) },
-            nonPublicOnly: true);
+            requirePublic: false);
         ScaleValidation.RequireStaticProperty(
             typeof(Singleton<OrbFogHandler>), "Instance", typeof(OrbFogHandler));
         ScaleValidation.RequireInstanceProperty(

@@ -10,10 +10,10 @@ internal sealed class CollisionCharacterLookupModule : IPatchModule
     {
         context.Register(PatchId.CollisionCharacterLookup, () => new PatchDefinition(
             PatchId.CollisionCharacterLookup,
-            localSelfCheck: CollisionCharacterLookupPatch.Initialize,
+            initialize: CollisionCharacterLookupPatch.Initialize,
             resolveTarget: CollisionCharacterLookupPatch.ResolveAndValidateTarget,
             prefix: () => new HarmonyMethod(
                 typeof(CollisionCharacterLookupPatch), nameof(CollisionCharacterLookupPatch.Prefix)),
-            resetRuntimeState: CollisionCharacterLookupPatch.Reset));
+            reset: CollisionCharacterLookupPatch.Reset));
     }
 }

@@ -49,7 +49,7 @@ internal static class CollisionCharacterLookupPatch
             "TryGetCharacterFromCollider",
             typeof(bool),
             new[] { colliderType, typeof(Character).MakeByRefType() },
-            nonPublicOnly: true);
+            requirePublic: false);
         ScaleValidation.RequireStaticField(
             typeof(CharacterRagdoll), "COLLIDERS_TO_CHARACTERS", mapType);
         ScaleValidation.RequireInstanceField(

@@ -10,10 +10,10 @@ internal sealed class CollisionContactsNoAllocModule : IPatchModule
     {
         context.Register(PatchId.CollisionContactsNoAlloc, () => new PatchDefinition(
             PatchId.CollisionContactsNoAlloc,
-            localSelfCheck: CollisionContactsNoAllocPatch.Initialize,
+            initialize: CollisionContactsNoAllocPatch.Initialize,
             resolveTarget: CollisionContactsNoAllocPatch.ResolveAndValidateTarget,
             prefix: () => new HarmonyMethod(
                 typeof(CollisionContactsNoAllocPatch), nameof(CollisionContactsNoAllocPatch.Prefix)),
-            resetRuntimeState: CollisionContactsNoAllocPatch.Reset));
+            reset: CollisionContactsNoAllocPatch.Reset));
     }
 }
