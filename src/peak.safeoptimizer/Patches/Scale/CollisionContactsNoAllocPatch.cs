@@ -59,11 +59,11 @@ internal static class CollisionContactsNoAllocPatch
         ScaleValidation.RequireInstanceProperty(typeof(ContactPoint), "normal", typeof(Vector3));
 
         var characterRef = AccessTools.FieldRefAccess<CharacterMovement, Character>(characterField);
-        var standableRigCheck = AccessTools.MethodDelegate<RigidbodyPredicate>(standableRig, null, true);
-        var doGroundChecksCheck = AccessTools.MethodDelegate<MovementCheck>(doGroundChecks, null, true);
-        var acceptableAngleCheck = AccessTools.MethodDelegate<AnglePredicate>(acceptableAngle, null, true);
-        var addSample = AccessTools.MethodDelegate<SampleAction>(addGroundSample, null, true);
-        var addSampleAll = AccessTools.MethodDelegate<SampleAction>(addGroundSampleAll, null, true);
+        var standableRigCheck = AccessTools.MethodDelegate<RigidbodyPredicate>(standableRig, null, true, null);
+        var doGroundChecksCheck = AccessTools.MethodDelegate<MovementCheck>(doGroundChecks, null, true, null);
+        var acceptableAngleCheck = AccessTools.MethodDelegate<AnglePredicate>(acceptableAngle, null, true, null);
+        var addSample = AccessTools.MethodDelegate<SampleAction>(addGroundSample, null, true, null);
+        var addSampleAll = AccessTools.MethodDelegate<SampleAction>(addGroundSampleAll, null, true, null);
         if (characterRef is null || standableRigCheck is null || doGroundChecksCheck is null
             || acceptableAngleCheck is null || addSample is null || addSampleAll is null)
         {
