@@ -40,6 +40,7 @@ public static class Game
     public static Character MakeCharacter(string name, Vector3 position, bool local = false)
     {
         var root = new GameObject(name);
+        root.transform.position = position;
         PhotonView view = root.AddComponent<PhotonView>();
         view.IsMine = local;
         view.Owner = new Photon.Realtime.Player { UserId = name };
