@@ -248,7 +248,6 @@ namespace UnityEngine
         public void SetBool(int id, bool value) => _bools[id] = value;
         public bool GetBool(int id) => _bools.TryGetValue(id, out bool value) && value;
         public void SetFloat(int id, float value) => _floats[id] = value;
-        public float GetFloat(int id) => _floats.TryGetValue(id, out float value) ? value : 0f;
     }
 }
 
@@ -273,27 +272,22 @@ namespace UnityEngine.Playables
         }
 
         public float evaluatedTime => _graph?.EvaluatedTime ?? 0f;
-        public int evaluations => _graph?.Evaluations ?? 0;
 
         public bool IsValid() => _graph != null;
 
         public void SetTimeUpdateMode(DirectorUpdateMode value)
         {
-            if (_graph != null) _graph.Mode = value;
         }
 
         public void Evaluate(float deltaTime)
         {
             if (_graph == null) throw new InvalidOperationException("The PlayableGraph is invalid.");
             _graph.EvaluatedTime += deltaTime;
-            _graph.Evaluations++;
         }
 
         private sealed class Graph
         {
-            internal DirectorUpdateMode Mode = DirectorUpdateMode.GameTime;
             internal float EvaluatedTime;
-            internal int Evaluations;
         }
     }
 }
@@ -302,10 +296,11 @@ namespace UnityEngine.Animations.Rigging
 {
     public class RigBuilder : MonoBehaviour
     {
-        public int syncs { get; private set; }
         public float evaluatedTime { get; private set; }
 
-        public void SyncLayers() => syncs++;
+        public void SyncLayers()
+        {
+        }
         public void Evaluate(float deltaTime) => evaluatedTime += deltaTime;
     }
 }
