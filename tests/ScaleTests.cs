@@ -395,6 +395,8 @@ public class ScaleTests
         }
 
         Assert.False(Ready());
+        Game.Move(player, new Vector3(prefab.distanceToEnable, 0f, 0f));
+        Assert.False(Ready());
         Game.Move(player, new Vector3(30f, 0f, 0f));
         Assert.True(Ready());
         spawner.spawnedZombie = prefab;

@@ -213,16 +213,6 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        /// <summary>Re-reads the file; every entry whose value changed raises SettingChanged.</summary>
-        public void Reload()
-        {
-            _fileValues = ReadFile();
-            foreach (ConfigEntryBase entry in _entries.ToArray())
-            {
-                if (_fileValues.TryGetValue((entry.Section, entry.Key), out string text)) entry.Deserialize(text);
-            }
-        }
-
         public void Save()
         {
             var text = new StringBuilder();

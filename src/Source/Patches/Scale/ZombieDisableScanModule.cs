@@ -251,7 +251,7 @@ namespace PeakSafeOptimizer.Patches.Scale
             {
                 Character character = characters[index];
                 if (character == null) continue;
-                if ((character.Center - spawnerCenter).sqrMagnitude <=
+                if ((character.Center - spawnerCenter).sqrMagnitude <
                     squaredThreshold)
                 {
                     __result = true;
