@@ -228,7 +228,7 @@ namespace PeakSafeOptimizer.Patches.ScaleExperimental
                 RateLimitedDiagnostics.Hit("RemoteClusterAnimationThrottle.lane-disabled");
             }
 
-            return false;
+            return true;
         }
 
         private static bool Yield(ConditionalWeakTable<CharacterRagdoll, State> states, CharacterRagdoll instance)
