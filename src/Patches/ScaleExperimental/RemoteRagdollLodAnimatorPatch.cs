@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace PeakSafeOptimizer.Patches.ScaleExperimental;
 
-/// <summary>CharacterAnimations.Update 远端省略原版并执行节选尾段。</summary>
+/// <summary>CharacterAnimations.Update: for a downgraded remote character, skips the original and runs an excerpt of its tail.</summary>
 internal static class RemoteRagdollLodAnimatorPatch
 {
     private static AccessTools.FieldRef<CharacterAnimations, Character> _character;

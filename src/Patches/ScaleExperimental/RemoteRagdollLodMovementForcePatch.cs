@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace PeakSafeOptimizer.Patches.ScaleExperimental;
 
-/// <summary>Bodypart.AddMovementForce(float)：远端降级角色跳过原版。</summary>
+/// <summary>Bodypart.AddMovementForce(float): skips the original for a downgraded remote character.</summary>
 internal sealed class RemoteRagdollLodMovementForceModule : IPatchModule
 {
     public void Register(PatchModuleContext context)

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace PeakSafeOptimizer.Patches.ScaleExperimental;
 
-/// <summary>仅跳过远端降级角色的 CharacterRagdoll.FixedUpdate。</summary>
+/// <summary>Skips CharacterRagdoll.FixedUpdate only for a downgraded remote character.</summary>
 internal sealed class RemoteRagdollLodPhysicsModule : IPatchModule
 {
     public void Register(PatchModuleContext context)

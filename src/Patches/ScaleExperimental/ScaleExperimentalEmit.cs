@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace PeakSafeOptimizer.Patches.ScaleExperimental;
 
-/// <summary>反射→委托转换的集中封装：结构校验通过后才构造委托。</summary>
+/// <summary>Reflection-to-delegate conversions in one place: a delegate is built only after the structural check passes.</summary>
 internal static class ScaleExperimentalEmit
 {
     internal static TDelegate CreateDelegate<TDelegate>(MethodInfo method) where TDelegate : Delegate
@@ -101,7 +101,7 @@ internal static class ScaleExperimentalEmit
         il.Emit(OpCodes.Ldfld, arrayField);
         il.Emit(OpCodes.Stloc, array);
 
-        // 无元素或首项为 null 均走失败标签。
+        // No elements, or a null first element, both take the fail label.
         il.Emit(OpCodes.Ldloc, array);
         il.Emit(OpCodes.Brfalse, fail);
         il.Emit(OpCodes.Ldloc, array);
@@ -142,7 +142,7 @@ internal static class ScaleExperimentalEmit
         MethodInfo conversion = null;
         if (field.FieldType != typeof(UnityEngine.Vector3))
         {
-            // 恰好一个直接 implicit Vector3 静态转换。
+            // Exactly one direct static implicit conversion to Vector3.
             foreach (var method in field.FieldType.GetMethods(
                 BindingFlags.Static | BindingFlags.Public))
             {
