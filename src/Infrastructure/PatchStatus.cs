@@ -51,7 +51,7 @@ namespace PeakSafeOptimizer.Infrastructure
 
     public sealed class PatchStatus
     {
-        internal const string LogPrefix = "PeakSafe" + "Optimizer";
+        internal const string LogPrefix = Plugin.PluginName;
 
         private readonly List<PatchStatusEntry> _entries = new List<PatchStatusEntry>();
         private readonly List<ModuleDiscoveryFailure> _moduleFailures = new List<ModuleDiscoveryFailure>();

@@ -271,7 +271,7 @@ namespace PeakSafeOptimizer.Patches.Scale
             Vector3 motion = instance.transform.position - difference.Value;
             motion = Vector3.ProjectOnPlane(motion, snapshot.Normal);
             float grow = Mathf.Clamp(
-                1f * _scaleRate(instance) * motion.magnitude, 0f, 0.1f);
+                _scaleRate(instance) * motion.magnitude, 0f, 0.1f);
             syncer.currentScale += grow / syncer.currentScale;
             _updateMass(instance);
         }

@@ -90,7 +90,8 @@ namespace PeakSafeOptimizer.Patches.Scale
             }
             if (__instance.currentState == MushroomZombie.State.Dead &&
                 _timeDiedAt(__instance) + 10f < Time.time)
-            {                __result = true;
+            {
+                __result = true;
                 return false;
             }
 
@@ -102,7 +103,7 @@ namespace PeakSafeOptimizer.Patches.Scale
                     "ZombieDisableScan.inputs-unavailable");
                 return true;
             }
-            float enableDistance = (float)__instance.distanceToEnable + 5.0f;
+            float enableDistance = __instance.distanceToEnable + 5.0f;
             if (!(enableDistance > 0.0f))
             {
                 RateLimitedDiagnostics.Hit(
@@ -212,7 +213,8 @@ namespace PeakSafeOptimizer.Patches.Scale
             ref bool __result)
         {
             if (_spawned == null)
-            {                RateLimitedDiagnostics.Hit(
+            {
+                RateLimitedDiagnostics.Hit(
                     "ZombieSpawnScan.accessors-unavailable");
                 return true;
             }

@@ -76,7 +76,7 @@ internal static class RemoteRagdollLod
     internal static Character? ResolveOwner(Bodypart part)
     {
         var getCharacter = _bodypartCharacter;
-        if (getCharacter is null || part == null!)
+        if (getCharacter is null || part == null)
         {
             return null;
         }
@@ -95,14 +95,14 @@ internal static class RemoteRagdollLod
             return false;
         }
 
-        if (c == null!)
+        if (c == null)
         {
             return false;
         }
 
         var data = c.data;
         var local = Character.localCharacter;
-        if (data == null! || local == null!)
+        if (data == null || local == null)
         {
             return false;
         }
@@ -111,7 +111,7 @@ internal static class RemoteRagdollLod
 
         var state = states.GetOrCreateValue(c);
 
-        int itemId = data.currentItem != null! ? data.currentItem.GetInstanceID() : 0;
+        int itemId = data.currentItem != null ? data.currentItem.GetInstanceID() : 0;
         if (state.LastItemId == int.MinValue)
         {
             state.LastItemId = itemId;
@@ -153,7 +153,7 @@ internal static class RemoteRagdollLod
         if (warmedUp)
         {
             var observed = Character.observedCharacter;
-            if (observed == null!)
+            if (observed == null)
             {
                 observed = local;
             }
@@ -212,7 +212,7 @@ internal static class RemoteRagdollLod
             return false;
         }
 
-        if (c == null!)
+        if (c == null)
         {
             return false;
         }
@@ -220,19 +220,19 @@ internal static class RemoteRagdollLod
         var data = c.data;
         var local = Character.localCharacter;
         var observed = Character.observedCharacter;
-        if (observed == null!)
+        if (observed == null)
         {
             observed = local;
         }
 
-        if (data == null! || local == null! || observed == null!)
+        if (data == null || local == null || observed == null)
         {
             return false;
         }
 
         var state = states.GetOrCreateValue(c);
 
-        int itemId = data.currentItem != null! ? data.currentItem.GetInstanceID() : 0;
+        int itemId = data.currentItem != null ? data.currentItem.GetInstanceID() : 0;
         int poseFlags = PoseFlags(data);
 
         if (state.ThrottleItemId != itemId || state.ThrottlePoseFlags != poseFlags)
@@ -314,7 +314,7 @@ internal static class RemoteRagdollLod
         }
 
         var pv = c.photonView;
-        if (pv == null! || pv.IsMine)
+        if (pv == null || pv.IsMine)
         {
             return false;
         }
@@ -329,17 +329,17 @@ internal static class RemoteRagdollLod
             return false;
         }
 
-        if (data.carrier != null! || data.carriedPlayer != null!)
+        if (data.carrier != null || data.carriedPlayer != null)
         {
             return false;
         }
 
-        if (data.carrierCondor != null!)
+        if (data.carrierCondor != null)
         {
             return false;
         }
 
-        if (data.isCarried || grabbedPlayerRef(data) != null! || grabbingPlayerRef(data) != null!)
+        if (data.isCarried || grabbedPlayerRef(data) != null || grabbingPlayerRef(data) != null)
         {
             return false;
         }
@@ -349,7 +349,7 @@ internal static class RemoteRagdollLod
             return false;
         }
 
-        if (grabJoint(data) != null!)
+        if (grabJoint(data) != null)
         {
             return false;
         }
@@ -359,7 +359,7 @@ internal static class RemoteRagdollLod
             return false;
         }
 
-        if (data.currentClimbHandle != null! || data.isReaching || data.isKicking)
+        if (data.currentClimbHandle != null || data.isReaching || data.isKicking)
         {
             return false;
         }
@@ -392,19 +392,19 @@ internal static class RemoteRagdollLod
         center = Vector3.zero;
         var refs = c.refs;
         var ragdoll = refs?.ragdoll;
-        if (ragdoll == null!)
+        if (ragdoll == null)
         {
             return false;
         }
 
         var dict = ragdoll.partDict;
-        if (dict == null || !dict.TryGetValue(BodypartType.Torso, out var torso) || torso == null!)
+        if (dict == null || !dict.TryGetValue(BodypartType.Torso, out var torso) || torso == null)
         {
             return false;
         }
 
         var t = torso.transform;
-        if (t == null!)
+        if (t == null)
         {
             return false;
         }
@@ -429,7 +429,7 @@ internal static class RemoteRagdollLod
         ScaleValidation.RequireInstanceField(typeof(Character.CharacterRefs), "ragdoll", typeof(CharacterRagdoll));
         ScaleValidation.RequireInstanceField(typeof(CharacterRagdoll), "partDict", typeof(System.Collections.Generic.Dictionary<BodypartType, Bodypart>));
         ScaleValidation.RequireInheritedInstanceProperty(typeof(Bodypart), "transform", typeof(Transform));
-        if (!Enum.IsDefined(typeof(BodypartType), 2))
+        if (!Enum.IsDefined(typeof(BodypartType), BodypartType.Torso))
         {
             throw new InvalidOperationException("BodypartType.Torso is no longer defined");
         }

@@ -60,7 +60,7 @@ internal static class RemoteRagdollLodAnimatePatch
         }
 
         var c = RemoteRagdollLod.ResolveOwner(__instance);
-        if (c == null!)
+        if (c == null)
         {
             return true;
         }

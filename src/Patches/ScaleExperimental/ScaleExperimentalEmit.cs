@@ -19,7 +19,7 @@ internal static class ScaleExperimentalEmit
             throw new InvalidOperationException(
                 "Unexpected method structure: " + method.Name);
         }
-        return (TDelegate)(object)method.CreateDelegate(typeof(TDelegate));
+        return (TDelegate)method.CreateDelegate(typeof(TDelegate));
     }
 
     internal static Func<TInstance, TValue> CreateFieldGetter<TInstance, TValue>(FieldInfo field)

@@ -66,7 +66,7 @@ namespace PeakSafeOptimizer.Patches.ScaleExperimental
             AccessTools.FieldRef<MushroomZombie, Character> characterRef =
                 AccessTools.FieldRefAccess<MushroomZombie, Character>(characterField);
             if (targetIsValid == null || hasLineOfSight == null || wakeUpFromSleep == null
-                || (object)characterRef == null)
+                || characterRef == null)
             {
                 throw new InvalidOperationException("SleepingZombieScan delegate binding failed");
             }
@@ -97,7 +97,7 @@ namespace PeakSafeOptimizer.Patches.ScaleExperimental
             CharacterPredicate targetIsValid = _targetIsValid;
             CharacterPredicate hasLineOfSight = _hasLineOfSight;
             ZeroArgAction wakeUpFromSleep = _wakeUpFromSleep;
-            if ((object)characterAccessor == null || targetIsValid == null
+            if (characterAccessor == null || targetIsValid == null
                 || hasLineOfSight == null || wakeUpFromSleep == null)
             {
                 Diagnostics.RateLimitedDiagnostics.Hit("SleepingZombieScan.accessors-unavailable");

@@ -76,7 +76,7 @@ internal static class IKItemGuardPatch
         _getItemRotLeft = getItemRotLeft2;
     }
 
-    internal new static MethodInfo ResolveAndValidateTarget()
+    internal static MethodInfo ResolveAndValidateTarget()
     {
         return StabilityPatchValidation.RequireInstanceMethod(
             typeof(CharacterAnimations), "ConfigureIK", typeof(void), Type.EmptyTypes, requirePublic: true);

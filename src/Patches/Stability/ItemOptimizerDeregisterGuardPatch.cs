@@ -25,7 +25,7 @@ internal static class ItemOptimizerDeregisterGuardPatch
         StabilityPatchValidation.RequireInstanceField(typeof(Peak.ItemOptimizer), "item", typeof(Item));
     }
 
-    internal new static MethodInfo ResolveAndValidateTarget()
+    internal static MethodInfo ResolveAndValidateTarget()
     {
         return StabilityPatchValidation.RequireStaticMethod(
             typeof(Peak.ItemOptimizationManager),

@@ -39,7 +39,7 @@ internal static class ParachutePatch
         _handlerCharacter = handlerCharacterRef;
     }
 
-    internal new static MethodInfo ResolveAndValidateTarget()
+    internal static MethodInfo ResolveAndValidateTarget()
     {
         return StabilityPatchValidation.RequireInstanceMethod(
             typeof(CharacterData), nameof(CharacterData.UpdateHasParachute), typeof(void),

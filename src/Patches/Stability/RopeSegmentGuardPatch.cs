@@ -57,7 +57,7 @@ internal static class RopeSegmentGuardPatch
         _character = characterRef;
     }
 
-    internal new static MethodInfo ResolveAndValidateTarget()
+    internal static MethodInfo ResolveAndValidateTarget()
     {
         return StabilityPatchValidation.RequireInstanceMethod(
             typeof(CharacterRopeHandling), nameof(CharacterRopeHandling.Climbing), typeof(void),

@@ -42,7 +42,7 @@ internal static class RunBasedValuesPatch
         _floats = floatsRef;
     }
 
-    internal new static System.Reflection.MethodInfo ResolveAndValidateTarget()
+    internal static System.Reflection.MethodInfo ResolveAndValidateTarget()
     {
         return StabilityPatchValidation.RequireInstanceMethod(
             typeof(SerializableRunBasedValues),

@@ -42,7 +42,7 @@ namespace PeakSafeOptimizer.Patches.Equivalent.MathAndScan
             }
             MathAndScanValidation.RequireStaticMethod(
                 typeof(PlayerHandler), "GetAllPlayerCharacters", typeof(List<Character>),
-                new System.Type[0], true);
+                System.Type.EmptyTypes, true);
             MathAndScanValidation.RequireInstanceField(
                 typeof(Character), "data", typeof(CharacterData));
             MathAndScanValidation.RequireInstanceProperty(
@@ -66,7 +66,7 @@ namespace PeakSafeOptimizer.Patches.Equivalent.MathAndScan
 
             AccessTools.FieldRef<Campfire, List<Character>> accessor =
                 AccessTools.FieldRefAccess<Campfire, List<Character>>(field);
-            if ((object)accessor == null)
+            if (accessor == null)
             {
                 throw new System.InvalidOperationException(
                     "Campfire._charactersInRadius FieldRef creation failed");
