@@ -289,9 +289,7 @@ namespace PeakSafeOptimizer.Patches.Scale
                 useTalkSprites = 0;
             }
 
-            ConditionalWeakTable<AnimatedMouth, State>.CreateValueCallback createState =
-                _ => new State();
-            State cache = state.GetValue(__instance, createState);
+            State cache = state.GetValue(__instance, _ => new State());
             Material material = mouthRenderer.material;
             if (cache.LastUseTalkSprites != useTalkSprites || material.GetInt(_useTalkSpritesId) != useTalkSprites)
             {

@@ -206,10 +206,10 @@ internal static class PlayerNameUiWritesPatch
             return true;
         }
 
-        UnityEngine.Object openRuntimeCamera = getCamera(mainCamera);
+        UnityEngine.Object camera = getCamera(mainCamera);
         CharacterInteractible interactable = name.characterInteractable;
         var playerRefs = player.refs;
-        if (openRuntimeCamera == null || getGroup(name) == null || getImage(name) == null || name.hostStar == null
+        if (camera == null || getGroup(name) == null || getImage(name) == null || name.hostStar == null
             || interactable == null || playerRefs is null)
         {
             return true;
@@ -238,7 +238,7 @@ internal static class PlayerNameUiWritesPatch
         Sprite[] audioSprites = __instance.audioSprites;
         Player? characterPlayer = null;
         PhotonView? characterPhotonView = null;
-        object? masterClient = null;
+        object? owner = null;
         bool localMuted = false;
         if (visible)
         {
@@ -261,8 +261,8 @@ internal static class PlayerNameUiWritesPatch
                 if (!localMuted)
                 {
                     characterPhotonView = character.photonView;
-                    masterClient = characterPhotonView != null ? getPhotonOwner(characterPhotonView) : null;
-                    if (characterPhotonView == null || masterClient is null)
+                    owner = characterPhotonView != null ? getPhotonOwner(characterPhotonView) : null;
+                    if (characterPhotonView == null || owner is null)
                     {
                         return true;
                     }
@@ -275,7 +275,7 @@ internal static class PlayerNameUiWritesPatch
             }
         }
 
-        name.transform.position = worldToScreenPoint(openRuntimeCamera, position);
+        name.transform.position = worldToScreenPoint(camera, position);
         GameObject gameObject = name.gameObject;
         bool active = gameObject.activeSelf;
         if (visible)
@@ -313,7 +313,7 @@ internal static class PlayerNameUiWritesPatch
                 name.audioImageTimeout = __instance.audioImageTimeoutMax;
             }
 
-            bool host = getMaster(masterClient!);
+            bool host = getMaster(owner!);
             SetActiveIfChanged(name.hostStar, host);
         }
         else if (MoveAlpha(name, 0f, getAlpha, setAlpha) < 0.01f && active)

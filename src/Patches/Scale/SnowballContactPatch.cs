@@ -258,8 +258,8 @@ namespace PeakSafeOptimizer.Patches.Scale
 
         private static void Grow(Snowball instance, Snapshot snapshot)
         {
-            Vector3? difference = _previousPosition(instance);
-            if (!difference.HasValue) return;
+            Vector3? previousPosition = _previousPosition(instance);
+            if (!previousPosition.HasValue) return;
             if (!snapshot.HasNormal)
             {
                 RateLimitedDiagnostics.Hit("SnowballContactConsume.no-contact-point");
@@ -268,7 +268,7 @@ namespace PeakSafeOptimizer.Patches.Scale
 
             ItemScaleSyncer syncer = _scaleSyncer(instance);
             if (syncer == null) return;
-            Vector3 motion = instance.transform.position - difference.Value;
+            Vector3 motion = instance.transform.position - previousPosition.Value;
             motion = Vector3.ProjectOnPlane(motion, snapshot.Normal);
             float grow = Mathf.Clamp(
                 _scaleRate(instance) * motion.magnitude, 0f, 0.1f);

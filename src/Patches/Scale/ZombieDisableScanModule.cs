@@ -111,7 +111,7 @@ namespace PeakSafeOptimizer.Patches.Scale
                 return true;
             }
             Vector3 center = character.Center;
-            float disableDistance = 10000.0f;
+            float disableDistanceSquared = 10000.0f;
             float enableDistanceSquared = enableDistance * enableDistance;
             if (!(enableDistanceSquared > 0.0f) ||
                 float.IsInfinity(enableDistanceSquared))
@@ -126,7 +126,7 @@ namespace PeakSafeOptimizer.Patches.Scale
                 // avoiding the sqrt for each player.
                 float squaredDistance =
                     (playerCharacter.Center - center).sqrMagnitude;
-                if (squaredDistance <= disableDistance) playerVeryNear = true;
+                if (squaredDistance <= disableDistanceSquared) playerVeryNear = true;
                 if (squaredDistance <= enableDistanceSquared) playerNear = true;
                 if (playerNear && playerVeryNear) break;
             }

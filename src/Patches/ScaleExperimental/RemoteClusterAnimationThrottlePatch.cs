@@ -211,9 +211,9 @@ namespace PeakSafeOptimizer.Patches.ScaleExperimental
                 return false;
             }
 
-            var interval = state.PendingDeltaTime;
+            var pendingDeltaTime = state.PendingDeltaTime;
             state.PendingDeltaTime = 0f;
-            if (RunReplacement(__instance, refs, parts, interval))
+            if (RunReplacement(__instance, refs, parts, pendingDeltaTime))
             {
                 return false;
             }

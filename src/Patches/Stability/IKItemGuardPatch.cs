@@ -40,9 +40,9 @@ internal static class IKItemGuardPatch
         StabilityPatchValidation.RequireInstanceField(typeof(Character), "data", typeof(CharacterData));
         StabilityPatchValidation.RequireInstanceProperty(typeof(CharacterData), "currentItem", typeof(Item), requirePublicGetter: true);
         StabilityPatchValidation.RequireInstanceField(typeof(Character.CharacterRefs), "IKHandTargetRight", typeof(Transform));
-        var getItemPosLeft = StabilityPatchValidation.RequireInstanceMethod(typeof(CharacterItems), "GetItemPosLeft",
+        var getItemPosLeftMethod = StabilityPatchValidation.RequireInstanceMethod(typeof(CharacterItems), "GetItemPosLeft",
             typeof(Vector3), new[] { typeof(Item) }, false);
-        var getItemRotLeft = StabilityPatchValidation.RequireInstanceMethod(typeof(CharacterItems), "GetItemRotLeft",
+        var getItemRotLeftMethod = StabilityPatchValidation.RequireInstanceMethod(typeof(CharacterItems), "GetItemRotLeft",
             typeof(Quaternion), new[] { typeof(Item) }, false);
         StabilityPatchValidation.RequireInstanceMethod(typeof(CharacterItems), "GetItemPosRight", typeof(Vector3),
             new[] { typeof(Item) }, false);
@@ -62,18 +62,18 @@ internal static class IKItemGuardPatch
 
         // Create the accessors used by the prefix.
         var characterFieldRef = AccessTools.FieldRefAccess<CharacterAnimations, Character>(characterField);
-        var getItemPosLeft2 = (Func<CharacterItems, Item, Vector3>)getItemPosLeft.CreateDelegate(
+        var getItemPosLeft = (Func<CharacterItems, Item, Vector3>)getItemPosLeftMethod.CreateDelegate(
             typeof(Func<CharacterItems, Item, Vector3>));
-        var getItemRotLeft2 = (Func<CharacterItems, Item, Quaternion>)getItemRotLeft.CreateDelegate(
+        var getItemRotLeft = (Func<CharacterItems, Item, Quaternion>)getItemRotLeftMethod.CreateDelegate(
             typeof(Func<CharacterItems, Item, Quaternion>));
-        if (characterFieldRef is null || getItemPosLeft2 is null || getItemRotLeft2 is null)
+        if (characterFieldRef is null || getItemPosLeft is null || getItemRotLeft is null)
         {
             throw new InvalidOperationException("IKItemGuard accessor creation failed");
         }
 
         _character = characterFieldRef;
-        _getItemPosLeft = getItemPosLeft2;
-        _getItemRotLeft = getItemRotLeft2;
+        _getItemPosLeft = getItemPosLeft;
+        _getItemRotLeft = getItemRotLeft;
     }
 
     internal static MethodInfo ResolveAndValidateTarget()

@@ -1,7 +1,6 @@
 using HarmonyLib;
 using PeakSafeOptimizer.Config;
 using PeakSafeOptimizer.Infrastructure;
-using RopePatches = PeakSafeOptimizer.Patches.Stability.RopeSegmentGuardPatch;
 
 namespace PeakSafeOptimizer.Patches.Stability;
 
@@ -11,13 +10,13 @@ internal sealed class RopeSegmentGuardModule : IPatchModule
     {
         context.Register(PatchId.RopeSegmentGuard, () => new PatchDefinition(
             PatchId.RopeSegmentGuard,
-            RopePatches.Initialize,
-            RopePatches.ResolveAndValidateTarget,
-            () => new HarmonyMethod(typeof(RopePatches), nameof(RopePatches.Prefix), null),
+            RopeSegmentGuardPatch.Initialize,
+            RopeSegmentGuardPatch.ResolveAndValidateTarget,
+            () => new HarmonyMethod(typeof(RopeSegmentGuardPatch), nameof(RopeSegmentGuardPatch.Prefix), null),
             null,
             null,
             null,
             true,
-            RopePatches.Reset));
+            RopeSegmentGuardPatch.Reset));
     }
 }

@@ -32,12 +32,12 @@ internal static class RopeSegmentGuardPatch
         var photonViewProperty = typeof(Rope).GetProperty("photonView",
             BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
         var photonViewGetter = photonViewProperty?.GetGetMethod(nonPublic: true);
-        bool photonCertified = photonViewProperty != null
+        bool photonViewValid = photonViewProperty != null
             && photonViewGetter != null
             && !photonViewGetter.IsStatic
             && photonViewProperty.GetIndexParameters().Length == 0
             && photonViewGetter.ReturnType.FullName == "Photon.Pun.PhotonView";
-        if (!photonCertified)
+        if (!photonViewValid)
         {
             throw new InvalidOperationException("Rope.photonView failed structural self-check");
         }
